@@ -158,7 +158,7 @@ namespace ProductWeb
                             if (affected > 0)
                             {
                                 msg = "删除成功";
-                                context.Response.Redirect("productlist_admin.ashx");//返回产品列表
+                                context.Response.Redirect("ProductList_Admin.ashx");//返回产品列表
                             }
                             else//没删除成功
                             {
@@ -208,7 +208,7 @@ values(@ProName,@ProCateID,@ProIntroduce,@ProImagePath) ";
                             if (affected == 1)
                             {
                                 msg = "添加成功";
-                                context.Response.Redirect("productlist_admin.ashx");//返回产品列表
+                                context.Response.Redirect("ProductList_Admin.ashx");//返回产品列表
                             }
                             else
                             {
