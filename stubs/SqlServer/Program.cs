@@ -37,7 +37,7 @@ void Serve(TcpClient client)
                 {
                     0x12 => [0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 0x07, 0xD0, 0, 0, 2],
                     0x10 => Login(),
-                    0x01 => Execute(Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)), []),
+                    0x01 => Execute(Encoding.Unicode.GetString(message.AsSpan(BitConverter.ToInt32(message))), []),
                     0x03 => Rpc(message),
                     _ => Tokens(w => Done(w, 0, 0, 0)),
                 };
@@ -127,8 +127,8 @@ byte[] Rpc(byte[] m)
         {
             int length = BitConverter.ToUInt16(m, i + 8);
             i += 10;
-            value = length == 0xFFFF ? DBNull.Value : Encoding.Unicode.GetString(m, i, length);
-            if (length != 0xFFFF) i += length;
+            if (length == 0xFFFF) value = DBNull.Value;
+            else { value = Encoding.Unicode.GetString(m, i, length); i += length; }
         }
         else if (m[i] == 0x26)
         {
