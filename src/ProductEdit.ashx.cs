@@ -112,6 +112,10 @@ namespace ProductWeb
                             {
                                 iamge.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
                             }
+                            else//没有保存新图片，保留原图片
+                            {
+                                proImagePath = productDt.Rows[0]["ProImagePath"].ToString();
+                            }
                             //执行更新操作
                             string sqlUpdate = @"update [Products] set [ProName]=@ProName,[ProIntroduce]=@ProIntroduce,[ProCateID]=@ProCateID,[ProImagePath]=@ProImagePath where [IsDelete]=0 and [ProID]=@ProID ";
 
@@ -162,6 +166,7 @@ namespace ProductWeb
                             }
                             else//没删除成功
                             {
+                                msg = "删除失败";
                                 DataTable dr = dtGetProductByID(id);
                                 objData = new { title ="产品删除", CateList = dt.Rows, ProductDR = dr.Rows[0], action = action, msg = msg };
                                 Content = Common_Nvelocity.RenderHTML("Admin/ProductEdit.html", objData);
@@ -194,6 +199,10 @@ namespace ProductWeb
                                 && iamge.ContentLength < 102400)//判断文件格式
                             {
                                 iamge.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
+                            }
+                            else//没有保存图片
+                            {
+                                proImagePath = "";
                             }
 
                             string sqlAddNew = @"  insert into [Products]([ProName],[ProCateID],[ProIntroduce],[ProImagePath]) 

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -142,15 +141,19 @@ public class SiteTests
     }
 
     [Fact]
-    public void ImageOfAnotherTypeOrOf100KBIsNotSaved()
+    public void ImageOfAnotherTypeOrOf100KBIsNotSavedAndTheOldImageStays()
     {
         var name = NewName();
         Add(name);
         var id = IdOf(name);
+        var image = ImageOf(Get("ProductEdit.ashx?id=" + id + "&action=edit"), ".png");
         var text = Post("edit", id, name, "2", "介绍", "c.txt").Content.ReadAsStringAsync().Result;
-        Assert.Equal(HttpStatusCode.NotFound, Client.GetAsync("uploadFiels/" + ImageOf(text, ".txt")).Result.StatusCode);
+        Assert.Equal(image, ImageOf(text, ".png"));
         var large = Post("edit", id, name, "2", "介绍", "d.png", 102400).Content.ReadAsStringAsync().Result;
-        Assert.Equal(HttpStatusCode.NotFound, Client.GetAsync("uploadFiels/" + ImageOf(large, ".png")).Result.StatusCode);
+        Assert.Equal(image, ImageOf(large, ".png"));
+        var added = NewName();
+        Post("addnew", "", added, "2", "介绍", "e.txt");
+        Assert.Matches("<td>" + added + @"</td><td>电脑</td><td>介绍</td>\s*<td><img src=""uploadFiels/"" ", string.Concat(AdminPages()));
     }
 
     [Fact]
