@@ -145,9 +145,7 @@ namespace ProductWeb
             {
                 sqlCom = new SqlCommand(strSql, getConn());
                 sqlCom.CommandType = ct;
-                using (sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection))
-                {
-                }
+                sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection);//读取器关闭时关闭连接
             }
             catch (Exception ex)
             {
@@ -156,7 +154,7 @@ namespace ProductWeb
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn.State == ConnectionState.Open && (sdr == null || sdr.IsClosed))//读取器未返回时才关闭连接
                 {
                     sqlConn.Close();
                 }
@@ -172,10 +170,7 @@ namespace ProductWeb
                 sqlCom = new SqlCommand(strSql, getConn());
                 sqlCom.CommandType = ct;
                 sqlCom.Parameters.AddRange(sqlPara);
-                using (sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection))
-                {
-
-                }
+                sdr = sqlCom.ExecuteReader(CommandBehavior.CloseConnection);//读取器关闭时关闭连接
                 sqlCom.Parameters.Clear();
             }
             catch (Exception ex)
@@ -185,7 +180,7 @@ namespace ProductWeb
             }
             finally
             {
-                if (sqlConn.State == ConnectionState.Open)
+                if (sqlConn.State == ConnectionState.Open && (sdr == null || sdr.IsClosed))//读取器未返回时才关闭连接
                 {
                     sqlConn.Close();
                 }
