@@ -31,9 +31,9 @@ namespace ProductWeb
             //计算当前所处页码
             int IntRowNumber = 1;
             var strPage = context.Request.QueryString["Page"];
-            if (!string.IsNullOrEmpty(strPage))
+            if (!string.IsNullOrEmpty(strPage) && int.TryParse(strPage, out int page))
             {
-                IntRowNumber = Convert.ToInt32(strPage);
+                IntRowNumber = page;
             }
 
             string sqlProductText = @"select * from 
