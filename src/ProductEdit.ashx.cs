@@ -91,7 +91,7 @@ namespace ProductWeb
                         
                         var proName = context.Request.Form["txtProName"];
                         var proCateID = context.Request.Form["txtProCateID"];
-                        var iamge = context.Request.Files["ProductImage"];
+                        var image = context.Request.Files["ProductImage"];
                        
                         var proImagePath = "";
                         var proIntroduce = context.Request.Form["txtProIntroduce"];
@@ -105,12 +105,12 @@ namespace ProductWeb
                             //获取上传文件并保存到服务器uploadFiels目录，以当前时间命名
                             var serverPath = context.Server.MapPath("~/uploadFiels/");
                             var fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff");//文件名
-                            proImagePath = fileName + System.IO.Path.GetExtension(iamge.FileName);//文件名和后缀名
+                            proImagePath = fileName + System.IO.Path.GetExtension(image.FileName);//文件名和后缀名
 
-                            if ((System.IO.Path.GetExtension(iamge.FileName) == ".jpg" || System.IO.Path.GetExtension(iamge.FileName) == ".png")
-                                && iamge.ContentLength < 102400)//判断文件格式,<102400表示只能上传大小小于100K的图片
+                            if ((System.IO.Path.GetExtension(image.FileName) == ".jpg" || System.IO.Path.GetExtension(image.FileName) == ".png")
+                                && image.ContentLength < 102400)//判断文件格式,<102400表示只能上传大小小于100K的图片
                             {
-                                iamge.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
+                                image.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
                             }
                             else//没有保存新图片，保留原图片
                             {
@@ -189,16 +189,16 @@ namespace ProductWeb
                         }
                         else
                         {
-                            var iamge = context.Request.Files["ProductImage"];
+                            var image = context.Request.Files["ProductImage"];
                             //获取上传文件并保存到服务器uploadFiels目录，以当前时间命名
                             var serverPath = context.Server.MapPath("~/uploadFiels/");
                             var fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff");//文件名
-                            proImagePath = fileName + System.IO.Path.GetExtension(iamge.FileName);//获取到文件名和后缀名
+                            proImagePath = fileName + System.IO.Path.GetExtension(image.FileName);//获取到文件名和后缀名
 
-                            if ((System.IO.Path.GetExtension(iamge.FileName) == ".jpg" || System.IO.Path.GetExtension(iamge.FileName) == ".png")
-                                && iamge.ContentLength < 102400)//判断文件格式
+                            if ((System.IO.Path.GetExtension(image.FileName) == ".jpg" || System.IO.Path.GetExtension(image.FileName) == ".png")
+                                && image.ContentLength < 102400)//判断文件格式
                             {
-                                iamge.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
+                                image.SaveAs(serverPath + proImagePath);//将上传的文件写入服务器
                             }
                             else//没有保存图片
                             {
