@@ -28,9 +28,7 @@ namespace ProductWeb
             // render to string
             System.IO.StringWriter sw = new StringWriter();
             template.Merge(context, sw);
-            string Content = sw.GetStringBuilder().ToString();
-
-            return Content;
+            return sw.GetStringBuilder().ToString();
           
         }
         

@@ -35,13 +35,12 @@ namespace ProductWeb
             if (string.IsNullOrEmpty(context.Request.Form["IsPostBack"]))
             {
                 var id = context.Request.QueryString["id"];//编辑或删除的strProID
-                var action = context.Request.QueryString["action"]==null?"": context.Request.QueryString["action"].ToString().ToLower();//操作类型
+                var action = context.Request.QueryString["action"]==null?"": context.Request.QueryString["action"].ToLower();//操作类型
 
                 var title = "产品操作";
 
                 if (!string.IsNullOrEmpty(id))
                 {
-                    SqlParameter[] sqlPara = { new SqlParameter("@strProID", id) };
                     if (action == "edit")
                     {
                         title = "产品编辑";
@@ -56,8 +55,7 @@ namespace ProductWeb
                     }
 
                     DataTable productDt = dtGetProductByID(id);
-                    int count = 0;
-                    count = productDt.Rows.Count;
+                    int count = productDt.Rows.Count;
                     if (count > 0)//结果集中存在对应的数据
                     {
                         objData = new { title = title, CateList = dt.Rows, ProductDR = productDt.Rows[0], action=action};
@@ -98,8 +96,7 @@ namespace ProductWeb
 
                         //存入数据库前先做一次验证
                         DataTable productDt = dtGetProductByID(id);//查询结果集
-                        int count = 0;
-                        count = productDt.Rows.Count;//获取条目数
+                        int count = productDt.Rows.Count;//获取条目数
                         if (count > 0)//结果集中存在对应的数据
                         {
                             //获取上传文件并保存到服务器uploadFiels目录，以当前时间命名
@@ -122,9 +119,7 @@ namespace ProductWeb
                             SqlParameter[] sqlPara = { new SqlParameter("@ProName", proName), new SqlParameter("@ProCateID", proCateID),
                             new SqlParameter("@ProIntroduce", proIntroduce), new SqlParameter("@ProID", id),new SqlParameter("@ProImagePath",proImagePath)
                         };//定义SQL参数
-                            var affected = 0;//受影响的行数
-
-                            affected = Helper.ExecuteNonQuery(sqlUpdate, sqlPara, CommandType.Text);//执行方法获取受影响的行数
+                            var affected = Helper.ExecuteNonQuery(sqlUpdate, sqlPara, CommandType.Text);//执行方法获取受影响的行数
                             if (affected > 0)
                             {
                                 msg = "更新成功";
@@ -149,16 +144,13 @@ namespace ProductWeb
 
                         //先确定删除的数据存在
                         DataTable productDt = dtGetProductByID(id);//查询结果集
-                        int count = 0;
-                        count = productDt.Rows.Count;//获取条目数
+                        int count = productDt.Rows.Count;//获取条目数
                         if (count > 0)//结果集中存在对应的数据
                         {
                             string sqlUpdate = @"update [Products] set [IsDelete]=1  where  [ProID]=@ProID ";
 
                             SqlParameter[] sqlPara = { new SqlParameter("@ProID", id) };//定义SQL参数
-                            var affected = 0;//受影响的行数
-
-                            affected = Helper.ExecuteNonQuery(sqlUpdate, sqlPara, CommandType.Text);//执行方法获取受影响的行数
+                            var affected = Helper.ExecuteNonQuery(sqlUpdate, sqlPara, CommandType.Text);//执行方法获取受影响的行数
                             if (affected > 0)
                             {
                                 msg = "删除成功";
@@ -212,8 +204,7 @@ values(@ProName,@ProCateID,@ProIntroduce,@ProImagePath) ";
                                                     new SqlParameter("@ProIntroduce",proIntroduce),
                                                     new SqlParameter("@ProImagePath",proImagePath)
                                                 };
-                            var affected = 0;
-                            affected = Helper.ExecuteNonQuery(sqlAddNew, sqlPara, CommandType.Text);
+                            var affected = Helper.ExecuteNonQuery(sqlAddNew, sqlPara, CommandType.Text);
                             if (affected == 1)
                             {
                                 msg = "添加成功";
@@ -250,8 +241,7 @@ values(@ProName,@ProCateID,@ProIntroduce,@ProImagePath) ";
                         FROM [Products]  as a left join [ProCategories] as b on a.ProCateID=b.CateID where [IsDelete]=0 and a.ProID=@ProID ";
 
             SqlParameter[] sqlPara = { new SqlParameter("@ProID", strProID) };
-            DataTable productDt = Helper.ExecuteQuery(sql, sqlPara, CommandType.Text);
-            return productDt;
+            return Helper.ExecuteQuery(sql, sqlPara, CommandType.Text);
             
         }
 
